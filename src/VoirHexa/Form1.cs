@@ -102,13 +102,13 @@ namespace VoirHexa {
             try {
                 if (f == null) { // première fois
                     f = File.OpenRead(Program.NomFic);
-                    scroll.Visible = f.Length > 512;
                     if (f.Length >= 3) {
                         byte[] code = new byte[3];
                         f.Read(code, 0, 3);
                         enUTF8 = code[0] == 239 && code[1] == 187 && code[2] == 191; // Tag UTF (courant)
                         if (!enUTF8) CheckFileType(); // détection heuristique des fichiers UTF-8 sans tag
                     }
+                    scroll.Visible = f.Length > 512;
                     if (scroll.Visible) {
                         scroll.Maximum = (int)f.Length - 1;
                         scroll.SmallChange = 16; scroll.Maximum += 512;
