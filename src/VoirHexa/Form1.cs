@@ -23,6 +23,7 @@ namespace VoirHexa {
         public Form1() {
             InitializeComponent();
             AllowDrop = true;
+            scroll.PreviewKeyDown += (s, e) => e.IsInputKey = true; // flèches pour la barre (Mono)
         }
 
         protected override void OnPaint(PaintEventArgs e) {

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
@@ -45,7 +46,13 @@ namespace VoirHexa.Tests {
             t.Start();
         }
 
-        private static void Touche(Form1 vue, Keys touche) { vue.Appeler("OnKeyDown", new KeyEventArgs(touche)); }
+        // la touche comme la boucle de messages la passe au contrôle qui a le focus
+        private static void Touche(Form1 vue, Keys touche) {
+            Control cible = vue.Controls.Cast<Control>().FirstOrDefault(c => c.Focused) ?? vue;
+            Message m = Message.Create(cible.Handle, 0x100, (IntPtr)touche, IntPtr.Zero);
+            if (cible.PreProcessControlMessage(ref m) != PreProcessControlState.MessageProcessed)
+                typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cible, new object[] { m });
+        }
 
         [Fact]
         public void DemarrageSurUnFichierSinonEcranDAccueil() {
