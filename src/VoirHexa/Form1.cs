@@ -110,11 +110,9 @@ namespace VoirHexa {
                         if (!enUTF8) CheckFileType(); // détection heuristique des fichiers UTF-8 sans tag
                     }
                     scroll.Visible = f.Length > 512;
-                    if (scroll.Visible) {
-                        scroll.Maximum = (int)f.Length - 1;
-                        scroll.SmallChange = 16; scroll.Maximum += 512;
-                        scroll.LargeChange = 512;
-                    }
+                    scroll.Maximum = (int)f.Length - 1;
+                    scroll.SmallChange = 16; scroll.Maximum += 512;
+                    scroll.LargeChange = 512;
                 }
                 scroll.Value = adresseBase;
                 scroll.Focus();
@@ -147,7 +145,7 @@ namespace VoirHexa {
             if (dlg.ShowDialog() != DialogResult.OK) return;
             Program.NomFic = dlg.FileName;
             bytes = null; adresseBase = 0;
-            f = null; Refresh();
+            f = null; scroll.Value = 0; Refresh();
         }
 
         private void Form1_DragDrop(object sender, DragEventArgs e) {
@@ -155,7 +153,7 @@ namespace VoirHexa {
                 string[] FileList = (string[])e.Data.GetData(DataFormats.FileDrop);
                 Program.NomFic = FileList[0];
                 bytes = null; f = null;
-                adresseBase = 0;
+                adresseBase = 0; scroll.Value = 0;
                 Refresh();
             }
         }

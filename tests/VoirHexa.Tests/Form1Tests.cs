@@ -146,10 +146,21 @@ namespace VoirHexa.Tests {
         }
 
         [Fact]
+        public void ClavierJusquALaFinDUnPetitFichier() {
+            byte[] petit = Outils.Suite(300);
+            Form1 vue = Outils.Afficher(Outils.Fichier(petit));
+            for (int i = 0; i < 20; i++) Touche(vue, Keys.Down);
+            Assert.Equal(300, vue.Champ<int>("adresseBase"));
+            Assert.Equal(Extrait(petit, 288, 12), vue.Champ<byte[]>("bytes"));
+        }
+
+        [Fact]
         public void OuvertureParDoubleClic() {
             Form1 vue = Outils.Afficher(nomGros);
+            Touche(vue, Keys.End);
             Repondre(null);
             vue.Appeler("OnDoubleClick", EventArgs.Empty);
+            Assert.Equal(20010, vue.Champ<int>("adresseBase"));
             Assert.Equal("Voir Hexa - " + nomGros, vue.Text);
 
             byte[] autre = Outils.Suite(1000, 3);
@@ -164,6 +175,7 @@ namespace VoirHexa.Tests {
         [Fact]
         public void OuvertureParGlisserDeposer() {
             Form1 vue = Outils.Afficher(nomGros);
+            Touche(vue, Keys.End);
             string[][] glisses = { new[] { nomGros }, new[] { nomGros, nomGros }, new[] { nomGros + ".absent" } };
             DragDropEffects[] effets = { DragDropEffects.Copy, DragDropEffects.None, DragDropEffects.None };
             for (int i = 0; i < glisses.Length; i++) {
