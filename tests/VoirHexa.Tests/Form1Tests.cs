@@ -54,6 +54,16 @@ namespace VoirHexa.Tests {
                 typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cible, new object[] { m });
         }
 
+        // ouvre un autre fichier et vérifie qu'il est montré depuis son début
+        private static void OuvrirUnAutre(Form1 vue, Action<string> ouvrir) {
+            byte[] autre = Outils.Suite(1000, 3);
+            string nom = Outils.Fichier(autre);
+            ouvrir(nom);
+            Assert.Equal("Voir Hexa - " + nom, vue.Text);
+            Assert.Equal(0, vue.Champ<int>("adresseBase"));
+            Assert.Equal(Extrait(autre, 0, 512), vue.Champ<byte[]>("bytes"));
+        }
+
         [Fact]
         public void DemarrageSurUnFichierSinonEcranDAccueil() {
             Assert.Equal(Tuple.Create("Voir Hexa - " + nomGros, true), Lancer(nomGros));
@@ -163,13 +173,7 @@ namespace VoirHexa.Tests {
             Assert.Equal(20010, vue.Champ<int>("adresseBase"));
             Assert.Equal("Voir Hexa - " + nomGros, vue.Text);
 
-            byte[] autre = Outils.Suite(1000, 3);
-            string nom = Outils.Fichier(autre);
-            Repondre(nom);
-            vue.Appeler("OnDoubleClick", EventArgs.Empty);
-            Assert.Equal("Voir Hexa - " + nom, vue.Text);
-            Assert.Equal(0, vue.Champ<int>("adresseBase"));
-            Assert.Equal(Extrait(autre, 0, 512), vue.Champ<byte[]>("bytes"));
+            OuvrirUnAutre(vue, nom => { Repondre(nom); vue.Appeler("OnDoubleClick", EventArgs.Empty); });
         }
 
         [Fact]
@@ -183,12 +187,8 @@ namespace VoirHexa.Tests {
                 vue.Appeler("OnDragOver", e);
                 Assert.Equal(effets[i], e.Effect);
             }
-            byte[] autre = Outils.Suite(1000, 3);
-            string nom = Outils.Fichier(autre);
-            vue.Appeler("OnDragDrop", new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { nom }), 0, 0, 0, DragDropEffects.All, DragDropEffects.Copy));
-            Assert.Equal("Voir Hexa - " + nom, vue.Text);
-            Assert.Equal(0, vue.Champ<int>("adresseBase"));
-            Assert.Equal(Extrait(autre, 0, 512), vue.Champ<byte[]>("bytes"));
+            OuvrirUnAutre(vue, nom => vue.Appeler("OnDragDrop",
+                new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { nom }), 0, 0, 0, DragDropEffects.All, DragDropEffects.Copy)));
         }
     }
 }
