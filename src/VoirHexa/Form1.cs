@@ -111,7 +111,7 @@ namespace VoirHexa {
                     }
                     scroll.Visible = f.Length > 512;
                     scroll.Maximum = (int)f.Length - 1;
-                    scroll.SmallChange = 16; scroll.Maximum += 512;
+                    scroll.SmallChange = 16; scroll.Maximum += 511;
                     scroll.LargeChange = 512;
                 }
                 scroll.Value = adresseBase;
@@ -196,7 +196,7 @@ namespace VoirHexa {
                 case Keys.Down: adresseBase = adresseBase + 16; break; case Keys.Up: adresseBase = adresseBase - 16; break;
                 case Keys.Home: adresseBase = 0; break; case Keys.End: adresseBase = (int)f.Length; break;
             }
-            adresseBase = Math.Max(0, Math.Min((int)f.Length, adresseBase));
+            adresseBase = Math.Max(0, Math.Min((int)f.Length - 1, adresseBase));
             if (b0 != adresseBase) {
                 scroll.Value = adresseBase;
                 e.Handled = true;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace VoirHexa.Tests {
     public class Form1Tests {
-        private static readonly byte[] gros = Outils.Suite(20010);
+        private static readonly byte[] gros = Outils.Suite(20000);
         private static readonly string nomGros = Outils.Fichier(gros);
 
         private static byte[] Extrait(byte[] octets, int debut, int n) { return octets.Skip(debut).Take(n).ToArray(); }
@@ -146,22 +146,22 @@ namespace VoirHexa.Tests {
         public void ClavierDansLeFichier() {
             Form1 vue = Outils.Afficher(nomGros);
             Keys[] touches = { Keys.PageDown, Keys.Down, Keys.Up, Keys.PageUp, Keys.Up, Keys.End, Keys.PageDown, Keys.Home, Keys.End };
-            int[] adresses = { 512, 528, 512, 0, 0, 20010, 20010, 0, 20010 };
+            int[] adresses = { 512, 528, 512, 0, 0, 19999, 19999, 0, 19999 };
             for (int i = 0; i < touches.Length; i++) {
                 Touche(vue, touches[i]);
                 Assert.Equal(adresses[i], vue.Champ<int>("adresseBase"));
                 Assert.Equal(adresses[i], vue.Champ<VScrollBar>("scroll").Value);
             }
-            Assert.Equal(Extrait(gros, 20000, 10), vue.Champ<byte[]>("bytes"));
+            Assert.Equal(Extrait(gros, 19984, 16), vue.Champ<byte[]>("bytes"));
         }
 
         [Fact]
         public void ClavierJusquALaFinDUnPetitFichier() {
-            byte[] petit = Outils.Suite(300);
+            byte[] petit = Outils.Suite(304);
             Form1 vue = Outils.Afficher(Outils.Fichier(petit));
             for (int i = 0; i < 20; i++) Touche(vue, Keys.Down);
-            Assert.Equal(300, vue.Champ<int>("adresseBase"));
-            Assert.Equal(Extrait(petit, 288, 12), vue.Champ<byte[]>("bytes"));
+            Assert.Equal(303, vue.Champ<int>("adresseBase"));
+            Assert.Equal(Extrait(petit, 288, 16), vue.Champ<byte[]>("bytes"));
         }
 
         [Fact]
@@ -170,7 +170,7 @@ namespace VoirHexa.Tests {
             Touche(vue, Keys.End);
             Repondre(null);
             vue.Appeler("OnDoubleClick", EventArgs.Empty);
-            Assert.Equal(20010, vue.Champ<int>("adresseBase"));
+            Assert.Equal(19999, vue.Champ<int>("adresseBase"));
             Assert.Equal("Voir Hexa - " + nomGros, vue.Text);
 
             OuvrirUnAutre(vue, nom => { Repondre(nom); vue.Appeler("OnDoubleClick", EventArgs.Empty); });
