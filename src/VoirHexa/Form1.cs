@@ -56,14 +56,14 @@ namespace VoirHexa {
                         g.DrawString(string.Format("{0}", CarOuPoint(bytes[16 * i + a])), policeFixe, Brushes.Green, 550 + a * 12, 5 + i * 16);
             } catch { ; }
             if (souris.HasValue) {
-                int adrsrs = souris.Value.Y * 16 + souris.Value.X;
-                if (adrsrs < bytes.Length) {
+                int adresseSouris = souris.Value.Y * 16 + souris.Value.X;
+                if (adresseSouris < bytes.Length) {
                     g.DrawRectangle(Pens.Red, souris.Value.X * 26 + 110, souris.Value.Y * 16 + 7, 20, 16);
                     g.DrawRectangle(Pens.Red, souris.Value.X * 12 + 110 + 442, souris.Value.Y * 16 + 7, 10, 16);
                     if (enUTF8) g.DrawString(string.Format("{0:X8}({0}) : code {1:X2}({1}{2})",
-                                                            adrsrs + (adresseBase / 16) * 16, bytes[adrsrs], UTF8De(bytes, adrsrs)), policeFixe, Brushes.Red, 6, 532);
+                                                            adresseSouris + (adresseBase / 16) * 16, bytes[adresseSouris], UTF8De(bytes, adresseSouris)), policeFixe, Brushes.Red, 6, 532);
                     else g.DrawString(string.Format("{0:X8}({0}) : code {1:X2}({1}{2})",
-                                                            adrsrs + (adresseBase / 16) * 16, bytes[adrsrs], ISO8859De(bytes, adrsrs)), policeFixe, Brushes.Red, 6, 532);
+                                                            adresseSouris + (adresseBase / 16) * 16, bytes[adresseSouris], ISO8859De(bytes, adresseSouris)), policeFixe, Brushes.Red, 6, 532);
                 } else g.DrawString("Voir Hexa, par P.M. 2011", policeFixe, Brushes.Gray, 6, 532);
             } else g.DrawString("Voir Hexa, par P.M. 2011", policeFixe, Brushes.Gray, 6, 532);
             if (enUTF8) g.DrawString("(UTF-8)", policeFixe, Brushes.Black, ClientSize.Width - 100, 532);
