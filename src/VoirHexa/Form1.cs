@@ -107,7 +107,7 @@ namespace VoirHexa {
                         byte[] code = new byte[3];
                         f.Read(code, 0, 3);
                         enUTF8 = code[0] == 239 && code[1] == 187 && code[2] == 191; // Tag UTF (courant)
-                        if (!enUTF8) CheckFileType(); // détection heuristique des fichiers UTF-8 sans tag
+                        if (!enUTF8) DétecterUTF8SansTag(); // détection heuristique des fichiers UTF-8 sans tag
                     }
                     scroll.Visible = f.Length > 512;
                     scroll.Maximum = (int)f.Length - 1;
@@ -123,7 +123,7 @@ namespace VoirHexa {
             } catch { bytes = null; }// RAZ bytes
         }
 
-        private void CheckFileType() {
+        private void DétecterUTF8SansTag() {
             byte[] sample = new byte[4096];
             int lu = f.Read(sample, 0, 4096);
             int nUTF8 = 0, nNon = 0;
