@@ -71,16 +71,15 @@ namespace VoirHexa {
 
         private string UTF8De(byte[] bytes, int a) {
             byte b = bytes[a];
-            int b1 = b;
             if (b < 32) return ", « " + contrôles[b] + " »";
             if (32 <= b && b < 127) return ", '" + (char)b + "'";
             if ((b & 0xe0) == 0xc0) {
                 if (a + 1 >= bytes.Length) return ", début d'un caractère UTF-8 sur deux octets";
-                else return ", UTF-8 sur deux octets : '" + (char)(((b1 & 0x1f) << 6) + (bytes[a + 1] & 0x3f)) + "'";
+                else return ", UTF-8 sur deux octets : '" + (char)(((b & 0x1f) << 6) + (bytes[a + 1] & 0x3f)) + "'";
             }
             if ((b & 0xf0) == 0xe0) {
                 if (a + 2 >= bytes.Length) return ", début d'un caractère UTF-8 sur trois octets";
-                return ", UTF-8 sur trois octets : '" + (char)(((b1 & 0xf) << 12) + ((bytes[a + 1] & 0x3f) << 6) + (bytes[a + 2] & 0x3f)) + "'";
+                return ", UTF-8 sur trois octets : '" + (char)(((b & 0xf) << 12) + ((bytes[a + 1] & 0x3f) << 6) + (bytes[a + 2] & 0x3f)) + "'";
             }
             if ((b & 0xf8) == 0xf0) {
                 return ", début d'un caractère UTF-8 sur quatre octets";
